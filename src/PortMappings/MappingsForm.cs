@@ -1,8 +1,8 @@
 namespace PortMappings
 {
-    using d;
-    using f;
+    using Mappings;
     using Network;
+    using Owners;
     using System;
     using System.Collections.Generic;
     using System.ComponentModel;
@@ -231,8 +231,8 @@ namespace PortMappings
             // The backing list is created here, not in the constructor, so it exists before the
             // registry can raise its first change event.
             this.internalListViewItems = new List<ListViewItem>();
-            this.pmpServerIpLabel.Text = ((IPAddress) MappingRegistry.nt().oz()).ToString();
-            MappingRegistry.nt().xg += new MappingRegistry.MappingsChangedHandler(this.OnPortMappingsRefresh);
+            this.pmpServerIpLabel.Text = ((IPAddress) MappingRegistry.GetInstance().GetServerAddress()).ToString();
+            MappingRegistry.GetInstance().MappingsChanged += new MappingRegistry.MappingsChangedHandler(this.OnPortMappingsRefresh);
             this.RefreshMappings();
         }
 
@@ -240,7 +240,7 @@ namespace PortMappings
         {
             // Detaches from the registry so it does not call back into a closed form; the delegate
             // matches by target and method, so a new instance unsubscribes the same handler.
-            MappingRegistry.nt().xg -= new MappingRegistry.MappingsChangedHandler(this.OnPortMappingsRefresh);
+            MappingRegistry.GetInstance().MappingsChanged -= new MappingRegistry.MappingsChangedHandler(this.OnPortMappingsRefresh);
         }
 
         /// <summary>
@@ -251,7 +251,7 @@ namespace PortMappings
         {
             this.pmpRefreshingPictureBox.Visible = true;
             this.refreshButton.Enabled = false;
-            MappingRegistry.nt().pm();
+            MappingRegistry.GetInstance().StartRefresh();
         }
 
         private void OnRemoveButtonClick(object sender, EventArgs e)
@@ -262,7 +262,7 @@ namespace PortMappings
                 // Tag of that item is the PeerInfo to remove; only the first selected row is
                 // removed.
                 PeerInfo item = (PeerInfo) this.internalListViewItems[this.mappingsListView.SelectedIndices[0]].Tag;
-                MappingRegistry.nt().pk(item);
+                MappingRegistry.GetInstance().RemovePeer(item);
             }
         }
 
@@ -283,7 +283,7 @@ namespace PortMappings
             {
                 string str;
                 // Any owner value other than TCP is shown as UDP.
-                if (mapping.GetFlags() == MappingOwner.TCP)
+                if (mapping.GetFlags() == MappingOwner.Tcp)
                 {
                     str = "TCP";
                 }

@@ -1,6 +1,6 @@
-using c;
-using d;
-using f;
+using Entries;
+using Mappings;
+using Owners;
 
 namespace App.PortMapping
 {
@@ -15,8 +15,8 @@ namespace App.PortMapping
 			this.internalPort = internalPort;
 			this.requestedPort = requestedPort;
 			this.owner = owner;
-			// New entries start unmapped, with mapped port 0.
-			this.state = EntryStatus.Unmapped;
+			// New entries start inactive, with mapped port 0.
+			this.state = EntryStatus.Inactive;
 		}
 		
 		public ushort GetInternalPort()
@@ -55,9 +55,9 @@ namespace App.PortMapping
 			if ( this.state != newState )
 			{
 				this.state = newState;
-				if ( this.state == EntryStatus.Unmapped )
+				if ( this.state == EntryStatus.Inactive )
 				{
-					// Leaving the mapped state clears the assigned port, so an unmapped entry
+					// Leaving the mapped state clears the assigned port, so an inactive entry
 					// always reports 0.
 					this.mappedPort = 0;
 				}
