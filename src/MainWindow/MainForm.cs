@@ -300,7 +300,7 @@ namespace MainWindow
         {
             PortMapping2 mapping = (PortMapping2) item.Tag;
             item.ImageKey = mapping.GetState().ToString();
-            item.SubItems[0].Text = mapping.GetState().ToString();
+            item.Text = mapping.GetState().ToString();
             item.SubItems[1].Text = mapping.GetOwner().ToString().ToUpperInvariant();
             item.SubItems[2].Text = mapping.GetInternalPort().ToString();
             item.SubItems[3].Text = mapping.GetRequestedPort().ToString();
