@@ -46,6 +46,14 @@ namespace App.Tests
             Assert.Null(Router.Row(table, 7101, MappingOwner.Udp));
             Assert.Equal(Router.Identifier, Router.Row(table, 7102, MappingOwner.Tcp).GetIdentity());
             Assert.Equal(Router.Identifier, Router.Row(table, 7102, MappingOwner.Udp).GetIdentity());
+
+            // A UDP forward that moves on leaves another's TCP row on the held port alone.
+            Assert.Equal(0, NativeMethods.AddPortMapping(Router.ControlURL, Router.ServiceType, "7111", "7111", "127.0.0.2", "other", "TCP"));
+            Assert.Equal(0, NativeMethods.AddPortMapping(Router.ControlURL, Router.ServiceType, "7111", "7111", "127.0.0.2", "other", "UDP"));
+            PortMapping2 udpMapping = new PortMapping2(7111, 7111, MappingOwner.Udp);
+            Router.AwaitScan(() => this.registry.AddMapping(udpMapping));
+            Assert.Equal(7112, udpMapping.GetMappedPort());
+            Assert.Equal("other", Router.Row(Router.Table(), 7111, MappingOwner.Tcp).GetIdentity());
         }
 
         [Fact]
@@ -55,6 +63,15 @@ namespace App.Tests
             PortMapping2 mapping = new PortMapping2(7202, 7202, MappingOwner.Tcp);
             Router.AwaitScan(() => this.registry.AddMapping(mapping));
             Assert.Equal(EntryStatus.Active, mapping.GetState());
+            // Rows that others took over on this program's ports, after the first row: one by
+            // another instance on this host, one whose client the router gives as no address.
+            PortMapping2 takenMapping = new PortMapping2(7203, 7203, MappingOwner.Tcp);
+            Router.AwaitScan(() => this.registry.AddMapping(takenMapping));
+            PortMapping2 unreadableMapping = new PortMapping2(7204, 7204, MappingOwner.Tcp);
+            Router.AwaitScan(() => this.registry.AddMapping(unreadableMapping));
+            Assert.Equal(0, NativeMethods.AddPortMapping(Router.ControlURL, Router.ServiceType, "7203", "7203", this.registry.GetLocalAddress().ToString(), "another instance", "TCP"));
+            Assert.Equal(0, NativeMethods.DeletePortMapping(Router.ControlURL, Router.ServiceType, "7204", "TCP"));
+            Assert.Equal(0, NativeMethods.AddPortMapping(Router.ControlURL, Router.ServiceType, "7204", "7204", "", "no address", "TCP"));
 
             this.registry.CleanUpEntries();
             try
@@ -64,6 +81,8 @@ namespace App.Tests
                 List<PeerInfo> table = Router.Table();
                 Assert.DoesNotContain(table, peer => peer.GetIdentity() == Router.Identifier);
                 Assert.Equal("other", Router.Row(table, 7201, MappingOwner.Udp).GetIdentity());
+                Assert.Equal("another instance", Router.Row(table, 7203, MappingOwner.Tcp).GetIdentity());
+                Assert.Equal("no address", Router.Row(table, 7204, MappingOwner.Tcp).GetIdentity());
             }
             finally
             {

@@ -278,6 +278,9 @@ namespace Discovery
                 this.primaryRequest = PeerScanner.ScanRequest.Primary;
                 this.secondaryRequest = PeerScanner.ScanRequest.Primary;
                 Monitor.Enter(this.stateLock);
+                // Cleared once the scan has stopped, as ReadPeers would otherwise stop after the
+                // first row and the ownership checks would miss the rest of the table.
+                this.secondaryRequest = PeerScanner.ScanRequest.None;
                 this.ReadPeers();
                 List<PortMapping2> removedMappings = MappingRegistry.GetInstance().GetRemovedMappings();
                 object obj3 = removedMappings;
@@ -385,17 +388,19 @@ namespace Discovery
 
         protected virtual void RaiseScanStarting()
         {
-            if (this.scanStartingPointer != null)
+            PeerScanner.ScanStartingHandler handler = this.scanStartingPointer;
+            if (handler != null)
             {
-                this.scanStartingPointer(this);
+                handler(this);
             }
         }
 
         protected virtual void RaiseScanCompleted()
         {
-            if (this.scanCompletedPointer != null)
+            PeerScanner.ScanCompletedHandler handler = this.scanCompletedPointer;
+            if (handler != null)
             {
-                this.scanCompletedPointer(this);
+                handler(this);
             }
         }
 
@@ -468,9 +473,8 @@ namespace Discovery
                 }
                 catch (AccessViolationException)
                 {
-                    // An access violation is treated as success, so the row is parsed from
-                    // whatever the buffers hold and the walk continues.
-                    result = 0;
+                    // An access violation ends the walk like any failed call.
+                    result = -1;
                 }
                 if (result == 0)
                 {
@@ -570,7 +574,7 @@ namespace Discovery
                     }
                     udpOk = (udpResult == 0);
                 }
-                if (tcpOk && !udpOk)
+                if (tcpOk && !udpOk && (mapping.GetOwner() & MappingOwner.Tcp) != 0)
                 {
                     try
                     {
@@ -580,7 +584,7 @@ namespace Discovery
                     {
                     }
                 }
-                if (udpOk && !tcpOk)
+                if (udpOk && !tcpOk && (mapping.GetOwner() & MappingOwner.Udp) != 0)
                 {
                     try
                     {
@@ -626,11 +630,11 @@ namespace Discovery
             string identifier = this.GetIdentifier();
             bool tcpForeign = false;
             bool udpForeign = false;
-            if ((mapping.GetOwner() & MappingOwner.Tcp) != 0 && this.internalTCPMap.TryGetValue(mapping.GetMappedPort(), out PeerInfo tcpPeer) && (!tcpPeer.GetAddress().Equals(localAddress) || !tcpPeer.GetIdentity().Equals(identifier)))
+            if ((mapping.GetOwner() & MappingOwner.Tcp) != 0 && this.internalTCPMap.TryGetValue(mapping.GetMappedPort(), out PeerInfo tcpPeer) && (!localAddress.Equals(tcpPeer.GetAddress()) || !tcpPeer.GetIdentity().Equals(identifier)))
             {
                 tcpForeign = true;
             }
-            if ((mapping.GetOwner() & MappingOwner.Udp) != 0 && this.internalUDPMap.TryGetValue(mapping.GetMappedPort(), out PeerInfo udpPeer) && (!udpPeer.GetAddress().Equals(localAddress) || !udpPeer.GetIdentity().Equals(identifier)))
+            if ((mapping.GetOwner() & MappingOwner.Udp) != 0 && this.internalUDPMap.TryGetValue(mapping.GetMappedPort(), out PeerInfo udpPeer) && (!localAddress.Equals(udpPeer.GetAddress()) || !udpPeer.GetIdentity().Equals(identifier)))
             {
                 udpForeign = true;
             }

@@ -26,8 +26,12 @@ namespace App.NatPmp
 		[DllImport("natpmp.dll", EntryPoint = "readnatpmpresponseorretry")]
 		public static extern int ReadNatPmpResponseOrRetry(ref NatPmpContext context, ref NatPmpResponse response);
 		
+		/// <summary>
+		/// Returns the library's own static text, to be read with Marshal.PtrToStringAnsi: a
+		/// string return would have the marshaller free it.
+		/// </summary>
 		[DllImport("natpmp.dll", EntryPoint = "strnatpmperr")]
-		public static extern string StrNatPmpErr(int error);
+		public static extern System.IntPtr StrNatPmpErr(int error);
 		
 		/// <summary>
 		/// Result codes are reported by the gateway in the response; the negative Error values
