@@ -10,7 +10,7 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-namespace App.Tests
+namespace Tests
 {
     /// <summary>
     /// The tests share the registry, one per process, and the router stand-in that stubs/netns.sh

@@ -8,7 +8,7 @@ using Network;
 using Owners;
 using Xunit;
 
-namespace App.Tests
+namespace Tests
 {
     [Collection("router")]
     public class ScannerTests
@@ -18,7 +18,7 @@ namespace App.Tests
         [Fact]
         public void ForwardBecomesActiveOnRequestedPortWithBothRows()
         {
-            PortMapping2 mapping = new PortMapping2(7001, 7001, MappingOwner.Tcp | MappingOwner.Udp);
+            PortMapping mapping = new PortMapping(7001, 7001, MappingOwner.Tcp | MappingOwner.Udp);
             Router.AwaitScan(() => this.registry.AddMapping(mapping));
 
             Assert.Equal(EntryStatus.Active, mapping.GetState());
@@ -36,7 +36,7 @@ namespace App.Tests
         public void HeldPortMovesToNextPortAndLoneSuccessIsRolledBack()
         {
             Assert.Equal(0, NativeMethods.AddPortMapping(Router.ControlURL, Router.ServiceType, "7101", "7101", "127.0.0.2", "other", "TCP"));
-            PortMapping2 mapping = new PortMapping2(7101, 7101, MappingOwner.Tcp | MappingOwner.Udp);
+            PortMapping mapping = new PortMapping(7101, 7101, MappingOwner.Tcp | MappingOwner.Udp);
             Router.AwaitScan(() => this.registry.AddMapping(mapping));
 
             Assert.Equal(EntryStatus.Active, mapping.GetState());
@@ -50,7 +50,7 @@ namespace App.Tests
             // A UDP forward that moves on leaves another's TCP row on the held port alone.
             Assert.Equal(0, NativeMethods.AddPortMapping(Router.ControlURL, Router.ServiceType, "7111", "7111", "127.0.0.2", "other", "TCP"));
             Assert.Equal(0, NativeMethods.AddPortMapping(Router.ControlURL, Router.ServiceType, "7111", "7111", "127.0.0.2", "other", "UDP"));
-            PortMapping2 udpMapping = new PortMapping2(7111, 7111, MappingOwner.Udp);
+            PortMapping udpMapping = new PortMapping(7111, 7111, MappingOwner.Udp);
             Router.AwaitScan(() => this.registry.AddMapping(udpMapping));
             Assert.Equal(7112, udpMapping.GetMappedPort());
             Assert.Equal("other", Router.Row(Router.Table(), 7111, MappingOwner.Tcp).GetIdentity());
@@ -60,14 +60,14 @@ namespace App.Tests
         public void CleanUpRemovesOwnRowsAndLeavesAnothers()
         {
             Assert.Equal(0, NativeMethods.AddPortMapping(Router.ControlURL, Router.ServiceType, "7201", "7201", "127.0.0.2", "other", "UDP"));
-            PortMapping2 mapping = new PortMapping2(7202, 7202, MappingOwner.Tcp);
+            PortMapping mapping = new PortMapping(7202, 7202, MappingOwner.Tcp);
             Router.AwaitScan(() => this.registry.AddMapping(mapping));
             Assert.Equal(EntryStatus.Active, mapping.GetState());
             // Rows that others took over on this program's ports, after the first row: one by
             // another instance on this host, one whose client the router gives as no address.
-            PortMapping2 takenMapping = new PortMapping2(7203, 7203, MappingOwner.Tcp);
+            PortMapping takenMapping = new PortMapping(7203, 7203, MappingOwner.Tcp);
             Router.AwaitScan(() => this.registry.AddMapping(takenMapping));
-            PortMapping2 unreadableMapping = new PortMapping2(7204, 7204, MappingOwner.Tcp);
+            PortMapping unreadableMapping = new PortMapping(7204, 7204, MappingOwner.Tcp);
             Router.AwaitScan(() => this.registry.AddMapping(unreadableMapping));
             Assert.Equal(0, NativeMethods.AddPortMapping(Router.ControlURL, Router.ServiceType, "7203", "7203", this.registry.GetLocalAddress().ToString(), "another instance", "TCP"));
             Assert.Equal(0, NativeMethods.DeletePortMapping(Router.ControlURL, Router.ServiceType, "7204", "TCP"));

@@ -11,7 +11,7 @@ using Network;
 using Owners;
 using Xunit;
 
-namespace App.Tests
+namespace Tests
 {
     [Collection("router")]
     public class WindowTests

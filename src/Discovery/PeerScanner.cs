@@ -282,7 +282,7 @@ namespace Discovery
                 // first row and the ownership checks would miss the rest of the table.
                 this.secondaryRequest = PeerScanner.ScanRequest.None;
                 this.ReadPeers();
-                List<PortMapping2> removedMappings = MappingRegistry.GetInstance().GetRemovedMappings();
+                List<PortMapping> removedMappings = MappingRegistry.GetInstance().GetRemovedMappings();
                 object obj3 = removedMappings;
                 bool lockTaken3 = false;
                 try
@@ -292,7 +292,7 @@ namespace Discovery
                     // is never retried.
                     while (removedMappings.Count > 0)
                     {
-                        PortMapping2 mapping = removedMappings[0];
+                        PortMapping mapping = removedMappings[0];
                         if (mapping.GetState() == EntryStatus.Active)
                         {
                             this.RemoveMapping(mapping);
@@ -307,7 +307,7 @@ namespace Discovery
                         System.Threading.Monitor.Exit(obj3);
                     }
                 }
-                List<PortMapping2> mappings = MappingRegistry.GetInstance().GetMappings();
+                List<PortMapping> mappings = MappingRegistry.GetInstance().GetMappings();
                 object obj4 = mappings;
                 bool lockTaken4 = false;
                 try
@@ -315,7 +315,7 @@ namespace Discovery
                     System.Threading.Monitor.Enter(obj4, ref lockTaken4);
                     for (int i = 0; i < mappings.Count; i++)
                     {
-                        PortMapping2 activeMapping = mappings[i];
+                        PortMapping activeMapping = mappings[i];
                         if (activeMapping.GetState() == EntryStatus.Active)
                         {
                             this.RemoveMapping(activeMapping);
@@ -518,7 +518,7 @@ namespace Discovery
         /// Tries up to 10 external ports starting from the requested one. Both protocols must
         /// succeed on the same port; a lone success is rolled back.
         /// </summary>
-        private bool AddMapping(PortMapping2 mapping)
+        private bool AddMapping(PortMapping mapping)
         {
             mapping.SetState(EntryStatus.Pending);
             ushort internalPort = mapping.GetInternalPort();
@@ -624,7 +624,7 @@ namespace Discovery
         /// so forwards owned by others are left alone. The state becomes Inactive even when a
         /// delete fails.
         /// </summary>
-        private bool RemoveMapping(PortMapping2 mapping)
+        private bool RemoveMapping(PortMapping mapping)
         {
             IPAddress localAddress = MappingRegistry.GetInstance().GetLocalAddress();
             string identifier = this.GetIdentifier();
@@ -757,15 +757,15 @@ namespace Discovery
                 }
             }
             this.ReadPeers();
-            List<PortMapping2> removedMappings = MappingRegistry.GetInstance().GetRemovedMappings();
-            List<PortMapping2> obj2 = removedMappings;
+            List<PortMapping> removedMappings = MappingRegistry.GetInstance().GetRemovedMappings();
+            List<PortMapping> obj2 = removedMappings;
             bool lockTaken4 = false;
             try
             {
                 Monitor.Enter(obj2, ref lockTaken4);
                 while (removedMappings.Count > 0 && this.secondaryRequest == PeerScanner.ScanRequest.None)
                 {
-                    PortMapping2 mapping = removedMappings[0];
+                    PortMapping mapping = removedMappings[0];
                     if (mapping.GetState() == EntryStatus.Active)
                     {
                         this.RemoveMapping(mapping);
@@ -780,15 +780,15 @@ namespace Discovery
                     Monitor.Exit(obj2);
                 }
             }
-            List<PortMapping2> mappings = MappingRegistry.GetInstance().GetMappings();
-            List<PortMapping2> obj3 = mappings;
+            List<PortMapping> mappings = MappingRegistry.GetInstance().GetMappings();
+            List<PortMapping> obj3 = mappings;
             bool lockTaken5 = false;
             try
             {
                 Monitor.Enter(obj3, ref lockTaken5);
                 for (int i = 0; i < mappings.Count && this.secondaryRequest == PeerScanner.ScanRequest.None; i++)
                 {
-                    PortMapping2 item = mappings[i];
+                    PortMapping item = mappings[i];
                     // Read on every pass, so toggling mid-loop changes what the remaining entries
                     // do.
                     bool mappingEnabled = MappingRegistry.GetInstance().IsMappingEnabled();

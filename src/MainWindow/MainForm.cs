@@ -234,7 +234,7 @@ namespace MainWindow
         /// </summary>
         private void OnAddButtonClick(object sender, EventArgs e)
         {
-            PortMapping2 mapping = new PortMapping2((ushort) this.internalPortUpDown.Value, (ushort) this.externalPortUpDown.Value, (MappingOwner) (this.protocolComboBox.SelectedIndex + 1));
+            PortMapping mapping = new PortMapping((ushort) this.internalPortUpDown.Value, (ushort) this.externalPortUpDown.Value, (MappingOwner) (this.protocolComboBox.SelectedIndex + 1));
             ListViewItem item = new ListViewItem(new string[5]);
             item.Tag = mapping;
             this.ShowMapping(item);
@@ -248,7 +248,7 @@ namespace MainWindow
             {
                 ListViewItem item = this.mappingsListView.SelectedItems[0];
                 this.mappingsListView.Items.Remove(item);
-                MappingRegistry.GetInstance().RemoveMapping((PortMapping2) item.Tag);
+                MappingRegistry.GetInstance().RemoveMapping((PortMapping) item.Tag);
             }
         }
 
@@ -272,7 +272,7 @@ namespace MainWindow
             FormLocator.FocusOrOpenFirstForm();
         }
 
-        private void OnMappingChanged(MappingRegistry client, PortMapping2 mapping)
+        private void OnMappingChanged(MappingRegistry client, PortMapping mapping)
         {
             foreach (ListViewItem item in this.mappingsListView.Items)
             {
@@ -298,7 +298,7 @@ namespace MainWindow
         /// </summary>
         private void ShowMapping(ListViewItem item)
         {
-            PortMapping2 mapping = (PortMapping2) item.Tag;
+            PortMapping mapping = (PortMapping) item.Tag;
             item.ImageKey = mapping.GetState().ToString();
             item.Text = mapping.GetState().ToString();
             item.SubItems[1].Text = mapping.GetOwner().ToString().ToUpperInvariant();

@@ -19,8 +19,8 @@ namespace Mappings
     {
         private static readonly MappingRegistry instance = new MappingRegistry();
         private PeerScanner scanner;
-        private List<PortMapping2> mappings;
-        private List<PortMapping2> removedMappings;
+        private List<PortMapping> mappings;
+        private List<PortMapping> removedMappings;
         private List<PeerInfo> removedPeers;
         private volatile bool mappingEnabled;
         private IPAddress serverAddress;
@@ -40,8 +40,8 @@ namespace Mappings
 
         private MappingRegistry()
         {
-            this.mappings = new List<PortMapping2>();
-            this.removedMappings = new List<PortMapping2>();
+            this.mappings = new List<PortMapping>();
+            this.removedMappings = new List<PortMapping>();
             this.removedPeers = new List<PeerInfo>();
             this.mappingEnabled = true;
             this.serverAddress = IPAddress.Any;
@@ -57,7 +57,7 @@ namespace Mappings
             return instance;
         }
 
-        public List<PortMapping2> GetMappings()
+        public List<PortMapping> GetMappings()
         {
             return this.mappings;
         }
@@ -65,7 +65,7 @@ namespace Mappings
         /// <summary>
         /// Forwards the user removed, for the next scan to delete from the router.
         /// </summary>
-        public List<PortMapping2> GetRemovedMappings()
+        public List<PortMapping> GetRemovedMappings()
         {
             return this.removedMappings;
         }
@@ -109,7 +109,7 @@ namespace Mappings
             this.scanner.StartRefresh();
         }
 
-        public void AddMapping(PortMapping2 mapping)
+        public void AddMapping(PortMapping mapping)
         {
             lock (this.mappings)
             {
@@ -118,7 +118,7 @@ namespace Mappings
             this.scanner.TryRestartScan();
         }
 
-        public void RemoveMapping(PortMapping2 mapping)
+        public void RemoveMapping(PortMapping mapping)
         {
             lock (this.mappings)
             {
@@ -156,7 +156,7 @@ namespace Mappings
             this.scanner.CleanUpEntries();
         }
 
-        public void NotifyMappingChanged(PortMapping2 mapping)
+        public void NotifyMappingChanged(PortMapping mapping)
         {
             this.DoTargetThreadAction(this.MappingChanged, new object[] { this, mapping });
         }
@@ -208,7 +208,7 @@ namespace Mappings
 
         public delegate void MappingsChangedHandler(MappingRegistry client, List<PeerInfo> existingMappings);
 
-        public delegate void MappingChangedHandler(MappingRegistry client, PortMapping2 mapping);
+        public delegate void MappingChangedHandler(MappingRegistry client, PortMapping mapping);
 
         public delegate void ScanStartingHandler(MappingRegistry client);
     }

@@ -8,9 +8,9 @@ namespace App.PortMapping
 	/// One requested external port mapping: internal port, requested port, the port actually
 	/// assigned, and its state.
 	/// </summary>
-	public class PortMapping2
+	public class PortMapping
 	{
-		public PortMapping2( ushort internalPort, ushort requestedPort, MappingOwner owner )
+		public PortMapping( ushort internalPort, ushort requestedPort, MappingOwner owner )
 		{
 			this.internalPort = internalPort;
 			this.requestedPort = requestedPort;
