@@ -53,10 +53,10 @@ namespace Tests
         [Fact]
         public void AboutWindowStaysOneWindow()
         {
-            AboutForm about = FormLocator.FocusOrOpenFirstForm();
+            AboutForm about = FormLocator.FocusOrOpenAboutForm();
             try
             {
-                Assert.Same(about, FormLocator.FocusOrOpenFirstForm());
+                Assert.Same(about, FormLocator.FocusOrOpenAboutForm());
                 Assert.Single(Application.OpenForms.OfType<AboutForm>());
             }
             finally

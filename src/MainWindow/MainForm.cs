@@ -264,12 +264,12 @@ namespace MainWindow
 
         private void OnMappingsButtonClick(object sender, EventArgs e)
         {
-            FormLocator.FocusOrOpenSecondForm();
+            FormLocator.FocusOrOpenMappingsForm();
         }
 
         private void OnAboutButtonClick(object sender, EventArgs e)
         {
-            FormLocator.FocusOrOpenFirstForm();
+            FormLocator.FocusOrOpenAboutForm();
         }
 
         private void OnMappingChanged(MappingRegistry client, PortMapping mapping)

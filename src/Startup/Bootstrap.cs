@@ -54,7 +54,7 @@ namespace Forms
         /// <summary>
         /// Keeps at most one AboutForm open. An existing one is raised rather than duplicated.
         /// </summary>
-        public static AboutForm FocusOrOpenFirstForm()
+        public static AboutForm FocusOrOpenAboutForm()
         {
             foreach (Form form in Application.OpenForms)
             {
@@ -72,7 +72,7 @@ namespace Forms
         /// <summary>
         /// Same single-instance rule as the about window, applied to MappingsForm.
         /// </summary>
-        public static MappingsForm FocusOrOpenSecondForm()
+        public static MappingsForm FocusOrOpenMappingsForm()
         {
             foreach (Form form in Application.OpenForms)
             {
