@@ -37,12 +37,12 @@ namespace Discovery
         {
             Monitor.Enter(this.stateLock);
             this.RaiseScanStarting();
-            this.minWanIPCd.controlURL = string.Empty;
+            this.gatewayURLs.controlURL = string.Empty;
             IntPtr devices = NativeMethods.upnpDiscover(2000, null, null, 0, 0, 2, out int error);
             if (devices != IntPtr.Zero)
             {
                 NativeMethods.DeviceURLs urls;
-                if (NativeMethods.UPNP_GetValidIGD(devices, out urls, out this.minDevice, new byte[64], 64) != 0)
+                if (NativeMethods.UPNP_GetValidIGD(devices, out urls, out this.gatewayData, new byte[64], 64) != 0)
                 {
                     string rootDeviceURL = Marshal.PtrToStringAnsi(urls.rootdescURL);
                     NativeMethods.FreeUPNPUrls(ref urls);

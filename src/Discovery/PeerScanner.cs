@@ -34,8 +34,8 @@ namespace Discovery
         /// Both structs stay at their defaults in the constructor. SetURLs derives the control URL
         /// from them.
         /// </summary>
-        private NativeMethods.EndpointState minWanIPCd;
-        private NativeMethods.ScanSettings minDevice;
+        private NativeMethods.EndpointState gatewayURLs;
+        private NativeMethods.ScanSettings gatewayData;
 
         public event PeerScanner.PeerActivityHandler PeerActivity
         {
@@ -155,8 +155,8 @@ namespace Discovery
         {
             this.stateLock = new object();
             this.sendLock = new object();
-            this.minWanIPCd = default(NativeMethods.EndpointState);
-            this.minDevice = default(NativeMethods.ScanSettings);
+            this.gatewayURLs = default(NativeMethods.EndpointState);
+            this.gatewayData = default(NativeMethods.ScanSettings);
         }
 
         /// <summary>
@@ -469,7 +469,7 @@ namespace Discovery
                 result = -1;
                 try
                 {
-                    result = NativeMethods.GetGenericEntry(this.minWanIPCd.controlURL, this.minDevice.GetURL(), indexBytes, externalPortBytes, clientBytes, internalPortBytes, protocolBytes, descriptionBytes, enabledBytes, remoteHostBytes, durationBytes);
+                    result = NativeMethods.GetGenericEntry(this.gatewayURLs.controlURL, this.gatewayData.GetServiceType(), indexBytes, externalPortBytes, clientBytes, internalPortBytes, protocolBytes, descriptionBytes, enabledBytes, remoteHostBytes, durationBytes);
                 }
                 catch (AccessViolationException)
                 {
@@ -558,7 +558,7 @@ namespace Discovery
                     {
                         // The returned code is tested, not caught. Only the delete calls here
                         // guard against AccessViolationException.
-                        tcpResult = NativeMethods.AddPortMapping(this.minWanIPCd.controlURL, this.minDevice.GetURL(), text, internalPortText, localAddress, identifier, "TCP");
+                        tcpResult = NativeMethods.AddPortMapping(this.gatewayURLs.controlURL, this.gatewayData.GetServiceType(), text, internalPortText, localAddress, identifier, "TCP");
                     }
                     tcpOk = (tcpResult == 0);
                 }
@@ -570,7 +570,7 @@ namespace Discovery
                     }
                     else
                     {
-                        udpResult = NativeMethods.AddPortMapping(this.minWanIPCd.controlURL, this.minDevice.GetURL(), text, internalPortText, localAddress, identifier, "UDP");
+                        udpResult = NativeMethods.AddPortMapping(this.gatewayURLs.controlURL, this.gatewayData.GetServiceType(), text, internalPortText, localAddress, identifier, "UDP");
                     }
                     udpOk = (udpResult == 0);
                 }
@@ -578,7 +578,7 @@ namespace Discovery
                 {
                     try
                     {
-                        NativeMethods.DeletePortMapping(this.minWanIPCd.controlURL, this.minDevice.GetURL(), text, "TCP");
+                        NativeMethods.DeletePortMapping(this.gatewayURLs.controlURL, this.gatewayData.GetServiceType(), text, "TCP");
                     }
                     catch (AccessViolationException)
                     {
@@ -588,7 +588,7 @@ namespace Discovery
                 {
                     try
                     {
-                        NativeMethods.DeletePortMapping(this.minWanIPCd.controlURL, this.minDevice.GetURL(), text, "UDP");
+                        NativeMethods.DeletePortMapping(this.gatewayURLs.controlURL, this.gatewayData.GetServiceType(), text, "UDP");
                     }
                     catch (AccessViolationException)
                     {
@@ -648,7 +648,7 @@ namespace Discovery
             {
                 try
                 {
-                    result = NativeMethods.DeletePortMapping(this.minWanIPCd.controlURL, this.minDevice.GetURL(), portText, "TCP");
+                    result = NativeMethods.DeletePortMapping(this.gatewayURLs.controlURL, this.gatewayData.GetServiceType(), portText, "TCP");
                 }
                 catch (AccessViolationException)
                 {
@@ -659,7 +659,7 @@ namespace Discovery
             {
                 try
                 {
-                    result = NativeMethods.DeletePortMapping(this.minWanIPCd.controlURL, this.minDevice.GetURL(), portText, "UDP");
+                    result = NativeMethods.DeletePortMapping(this.gatewayURLs.controlURL, this.gatewayData.GetServiceType(), portText, "UDP");
                 }
                 catch (AccessViolationException)
                 {
@@ -684,7 +684,7 @@ namespace Discovery
             {
                 try
                 {
-                    result = NativeMethods.DeletePortMapping(this.minWanIPCd.controlURL, this.minDevice.GetURL(), portText, "TCP");
+                    result = NativeMethods.DeletePortMapping(this.gatewayURLs.controlURL, this.gatewayData.GetServiceType(), portText, "TCP");
                 }
                 catch (AccessViolationException)
                 {
@@ -695,7 +695,7 @@ namespace Discovery
             {
                 try
                 {
-                    result = NativeMethods.DeletePortMapping(this.minWanIPCd.controlURL, this.minDevice.GetURL(), portText, "UDP");
+                    result = NativeMethods.DeletePortMapping(this.gatewayURLs.controlURL, this.gatewayData.GetServiceType(), portText, "UDP");
                 }
                 catch (AccessViolationException)
                 {
@@ -707,24 +707,24 @@ namespace Discovery
 
         private void SetURLs(string rootDeviceURL)
         {
-            if (string.IsNullOrEmpty(this.minDevice.urlBase))
+            if (string.IsNullOrEmpty(this.gatewayData.urlBase))
             {
-                this.minWanIPCd.rootDeviceURL = rootDeviceURL;
+                this.gatewayURLs.rootDeviceURL = rootDeviceURL;
             }
             else
             {
-                this.minWanIPCd.rootDeviceURL = this.minDevice.urlBase;
+                this.gatewayURLs.rootDeviceURL = this.gatewayData.urlBase;
             }
-            int slashIndex = this.minWanIPCd.rootDeviceURL.IndexOf('/', 7);
+            int slashIndex = this.gatewayURLs.rootDeviceURL.IndexOf('/', 7);
             if (slashIndex >= 0)
             {
-                this.minWanIPCd.rootDeviceURL = this.minWanIPCd.rootDeviceURL.Substring(0, slashIndex);
+                this.gatewayURLs.rootDeviceURL = this.gatewayURLs.rootDeviceURL.Substring(0, slashIndex);
             }
-            this.minWanIPCd.controlURL = this.minWanIPCd.rootDeviceURL + this.minDevice.controlURLSuffix;
-            this.minWanIPCd.internalURL = this.minWanIPCd.rootDeviceURL + this.minDevice.internalURLSuffix;
-            // This suffix is appended after the control and internal URLs have been built from the
-            // bare root.
-            this.minWanIPCd.rootDeviceURL += this.minDevice.modelNameSuffix;
+            this.gatewayURLs.controlURL = this.gatewayURLs.rootDeviceURL + this.gatewayData.controlURLSuffix;
+            this.gatewayURLs.commonInterfaceURL = this.gatewayURLs.rootDeviceURL + this.gatewayData.commonInterfaceURLSuffix;
+            // This suffix is appended after the control and common interface URLs have been built
+            // from the bare root.
+            this.gatewayURLs.rootDeviceURL += this.gatewayData.descriptionURLSuffix;
         }
 
         /// <summary>

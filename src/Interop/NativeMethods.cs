@@ -69,7 +69,7 @@ namespace Interop
         {
             public string controlURL;
             public string rootDeviceURL;
-            public string internalURL;
+            public string commonInterfaceURL;
         }
 
         /// <summary>
@@ -127,12 +127,12 @@ namespace Interop
                 get { return this.connection.controlURL; }
             }
 
-            public string internalURLSuffix
+            public string commonInterfaceURLSuffix
             {
                 get { return this.commonInterface.controlURL; }
             }
 
-            public string modelNameSuffix
+            public string descriptionURLSuffix
             {
                 get { return this.connection.scpdURL; }
             }
@@ -140,7 +140,7 @@ namespace Interop
             /// <summary>
             /// The service type that every call passes.
             /// </summary>
-            public string GetURL()
+            public string GetServiceType()
             {
                 return this.connection.serviceType;
             }
