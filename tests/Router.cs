@@ -74,7 +74,7 @@ namespace Tests
 
         public static PeerInfo Row(List<PeerInfo> table, int port, MappingOwner protocol)
         {
-            return table.Find(peer => peer.GetDataPort() == port && peer.GetFlags() == protocol);
+            return table.Find(peer => peer.GetExternalPort() == port && peer.GetFlags() == protocol);
         }
 
         /// <summary>

@@ -480,7 +480,7 @@ namespace Discovery
                 {
                     // Failed parses leave a null address or port 0; the row is still recorded.
                     IPAddress.TryParse(NativeMethods.GetByteArrayAsString(clientBytes), out IPAddress address);
-                    ushort.TryParse(NativeMethods.GetByteArrayAsString(internalPortBytes), out ushort port);
+                    ushort.TryParse(NativeMethods.GetByteArrayAsString(internalPortBytes), out ushort internalPort);
                     ushort.TryParse(NativeMethods.GetByteArrayAsString(externalPortBytes), out ushort externalPort);
                     MappingOwner protocol = default(MappingOwner);
                     string protocolText = NativeMethods.GetByteArrayAsString(protocolBytes);
@@ -493,7 +493,7 @@ namespace Discovery
                         protocol |= MappingOwner.Udp;
                     }
                     string description = NativeMethods.GetByteArrayAsString(descriptionBytes);
-                    PeerInfo peer = new PeerInfo(address, port, externalPort, protocol, description);
+                    PeerInfo peer = new PeerInfo(address, internalPort, externalPort, protocol, description);
                     peers.Add(peer);
                     if ((protocol & MappingOwner.Tcp) != 0)
                     {
@@ -679,7 +679,7 @@ namespace Discovery
             int result = 0;
             bool tcpOk = true;
             bool udpOk = true;
-            string portText = peer.GetDataPort().ToString();
+            string portText = peer.GetExternalPort().ToString();
             if ((peer.GetFlags() & MappingOwner.Tcp) != 0)
             {
                 try

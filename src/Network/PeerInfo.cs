@@ -9,20 +9,19 @@ namespace Network
     public class PeerInfo
     {
         private IPAddress address;
-        private ushort port;
-        private ushort dataPort;
+        private ushort internalPort;
+        private ushort externalPort;
         private MappingOwner flags;
         private string identity;
 
         /// <summary>
-        /// ReadPeers passes the internal port as port, the external port as dataPort, the protocol
-        /// bits as flags and the entry description as identity.
+        /// ReadPeers passes the protocol bits as flags and the entry description as identity.
         /// </summary>
-        public PeerInfo(IPAddress address, ushort port, ushort dataPort, MappingOwner flags, string identity)
+        public PeerInfo(IPAddress address, ushort internalPort, ushort externalPort, MappingOwner flags, string identity)
         {
             this.address = address;
-            this.port = port;
-            this.dataPort = dataPort;
+            this.internalPort = internalPort;
+            this.externalPort = externalPort;
             this.flags = flags;
             this.identity = identity;
         }
@@ -32,14 +31,14 @@ namespace Network
             return this.address;
         }
 
-        public ushort GetPort()
+        public ushort GetInternalPort()
         {
-            return this.port;
+            return this.internalPort;
         }
 
-        public ushort GetDataPort()
+        public ushort GetExternalPort()
         {
-            return this.dataPort;
+            return this.externalPort;
         }
 
         public MappingOwner GetFlags()

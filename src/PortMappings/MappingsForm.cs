@@ -292,9 +292,9 @@ namespace PortMappings
                     str = "UDP";
                 }
                 ListViewItem item = new ListViewItem(str);
-                item.SubItems.Add(mapping.GetDataPort().ToString());
+                item.SubItems.Add(mapping.GetExternalPort().ToString());
                 item.SubItems.Add(((IPAddress) mapping.GetAddress()).ToString());
-                item.SubItems.Add(mapping.GetPort().ToString());
+                item.SubItems.Add(mapping.GetInternalPort().ToString());
                 item.SubItems.Add(mapping.GetIdentity());
                 item.Tag = mapping;
                 this.internalListViewItems.Add(item);
