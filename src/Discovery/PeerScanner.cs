@@ -166,11 +166,8 @@ namespace Discovery
         /// </summary>
         public void StartPrimaryScan()
         {
-            object obj = this.sendLock;
-            bool lockTaken2 = false;
-            try
+            lock (this.sendLock)
             {
-                System.Threading.Monitor.Enter(obj, ref lockTaken2);
                 // The thread started below takes stateLock itself and blocks until this caller
                 // releases it just afterwards.
                 if (Monitor.TryEnter(this.stateLock))
@@ -194,22 +191,12 @@ namespace Discovery
                     this.secondaryRequest = PeerScanner.ScanRequest.Primary;
                 }
             }
-            finally
-            {
-                if (lockTaken2)
-                {
-                    System.Threading.Monitor.Exit(obj);
-                }
-            }
         }
 
         public void StartSecondaryScan()
         {
-            object obj = this.sendLock;
-            bool lockTaken2 = false;
-            try
+            lock (this.sendLock)
             {
-                System.Threading.Monitor.Enter(obj, ref lockTaken2);
                 if (Monitor.TryEnter(this.stateLock))
                 {
                     this.secondaryRequest = PeerScanner.ScanRequest.None;
@@ -222,13 +209,6 @@ namespace Discovery
                     this.secondaryRequest = PeerScanner.ScanRequest.Primary | PeerScanner.ScanRequest.Secondary;
                 }
             }
-            finally
-            {
-                if (lockTaken2)
-                {
-                    System.Threading.Monitor.Exit(obj);
-                }
-            }
         }
 
         /// <summary>
@@ -237,11 +217,8 @@ namespace Discovery
         /// </summary>
         public void TryRestartScan()
         {
-            object obj2 = this.sendLock;
-            bool lockTaken2 = false;
-            try
+            lock (this.sendLock)
             {
-                System.Threading.Monitor.Enter(obj2, ref lockTaken2);
                 if (Monitor.TryEnter(this.stateLock))
                 {
                     // Released before StartSecondaryScan so its own TryEnter can succeed; sendLock
@@ -254,13 +231,6 @@ namespace Discovery
                     this.primaryRequest = PeerScanner.ScanRequest.Primary;
                 }
             }
-            finally
-            {
-                if (lockTaken2)
-                {
-                    System.Threading.Monitor.Exit(obj2);
-                }
-            }
         }
 
         /// <summary>
@@ -270,11 +240,8 @@ namespace Discovery
         /// </summary>
         public void CleanUpEntries()
         {
-            object obj2 = this.sendLock;
-            bool lockTaken2 = false;
-            try
+            lock (this.sendLock)
             {
-                System.Threading.Monitor.Enter(obj2, ref lockTaken2);
                 this.primaryRequest = PeerScanner.ScanRequest.Primary;
                 this.secondaryRequest = PeerScanner.ScanRequest.Primary;
                 Monitor.Enter(this.stateLock);
@@ -283,11 +250,8 @@ namespace Discovery
                 this.secondaryRequest = PeerScanner.ScanRequest.None;
                 this.ReadPeers();
                 List<PortMapping> removedMappings = MappingRegistry.GetInstance().GetRemovedMappings();
-                object obj3 = removedMappings;
-                bool lockTaken3 = false;
-                try
+                lock (removedMappings)
                 {
-                    System.Threading.Monitor.Enter(obj3, ref lockTaken3);
                     // Each entry is dequeued whether or not removal succeeded, so a failed delete
                     // is never retried.
                     while (removedMappings.Count > 0)
@@ -300,19 +264,9 @@ namespace Discovery
                         removedMappings.RemoveAt(0);
                     }
                 }
-                finally
-                {
-                    if (lockTaken3)
-                    {
-                        System.Threading.Monitor.Exit(obj3);
-                    }
-                }
                 List<PortMapping> mappings = MappingRegistry.GetInstance().GetMappings();
-                object obj4 = mappings;
-                bool lockTaken4 = false;
-                try
+                lock (mappings)
                 {
-                    System.Threading.Monitor.Enter(obj4, ref lockTaken4);
                     for (int i = 0; i < mappings.Count; i++)
                     {
                         PortMapping activeMapping = mappings[i];
@@ -322,39 +276,15 @@ namespace Discovery
                         }
                     }
                 }
-                finally
-                {
-                    if (lockTaken4)
-                    {
-                        System.Threading.Monitor.Exit(obj4);
-                    }
-                }
                 Monitor.Exit(this.stateLock);
-            }
-            finally
-            {
-                if (lockTaken2)
-                {
-                    System.Threading.Monitor.Exit(obj2);
-                }
             }
         }
 
         public void StartRefresh()
         {
-            object obj = this.sendLock;
-            bool lockTaken2 = false;
-            try
+            lock (this.sendLock)
             {
-                System.Threading.Monitor.Enter(obj, ref lockTaken2);
                 new Thread(new ThreadStart(this.RefreshThread)).Start();
-            }
-            finally
-            {
-                if (lockTaken2)
-                {
-                    System.Threading.Monitor.Exit(obj);
-                }
             }
         }
 
@@ -737,11 +667,8 @@ namespace Discovery
             Monitor.Enter(this.stateLock);
             this.RaiseScanStarting();
             List<PeerInfo> removedPeers = MappingRegistry.GetInstance().GetRemovedPeers();
-            List<PeerInfo> obj = removedPeers;
-            bool lockTaken3 = false;
-            try
+            lock (removedPeers)
             {
-                Monitor.Enter(obj, ref lockTaken3);
                 while (removedPeers.Count > 0 && this.secondaryRequest == PeerScanner.ScanRequest.None)
                 {
                     PeerInfo peer = removedPeers[0];
@@ -749,20 +676,10 @@ namespace Discovery
                     removedPeers.RemoveAt(0);
                 }
             }
-            finally
-            {
-                if (lockTaken3)
-                {
-                    Monitor.Exit(obj);
-                }
-            }
             this.ReadPeers();
             List<PortMapping> removedMappings = MappingRegistry.GetInstance().GetRemovedMappings();
-            List<PortMapping> obj2 = removedMappings;
-            bool lockTaken4 = false;
-            try
+            lock (removedMappings)
             {
-                Monitor.Enter(obj2, ref lockTaken4);
                 while (removedMappings.Count > 0 && this.secondaryRequest == PeerScanner.ScanRequest.None)
                 {
                     PortMapping mapping = removedMappings[0];
@@ -773,19 +690,9 @@ namespace Discovery
                     removedMappings.RemoveAt(0);
                 }
             }
-            finally
-            {
-                if (lockTaken4)
-                {
-                    Monitor.Exit(obj2);
-                }
-            }
             List<PortMapping> mappings = MappingRegistry.GetInstance().GetMappings();
-            List<PortMapping> obj3 = mappings;
-            bool lockTaken5 = false;
-            try
+            lock (mappings)
             {
-                Monitor.Enter(obj3, ref lockTaken5);
                 for (int i = 0; i < mappings.Count && this.secondaryRequest == PeerScanner.ScanRequest.None; i++)
                 {
                     PortMapping item = mappings[i];
@@ -800,13 +707,6 @@ namespace Discovery
                     {
                         this.RemoveMapping(item);
                     }
-                }
-            }
-            finally
-            {
-                if (lockTaken5)
-                {
-                    Monitor.Exit(obj3);
                 }
             }
             // Released before re-triggering, because StartSecondaryScan and StartPrimaryScan need
