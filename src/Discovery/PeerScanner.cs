@@ -345,17 +345,7 @@ namespace Discovery
             Process currentProcess = Process.GetCurrentProcess();
             string processName = currentProcess.ProcessName;
             int id = currentProcess.Id;
-            object[] args = new object[7]
-            {
-                machineName,
-                "|",
-                userName,
-                "|",
-                processName,
-                "|",
-                id
-            };
-            return string.Concat(args);
+            return machineName + "|" + userName + "|" + processName + "|" + id;
         }
 
         /// <summary>
