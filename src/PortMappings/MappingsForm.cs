@@ -7,7 +7,6 @@ namespace PortMappings
     using System.Collections.Generic;
     using System.ComponentModel;
     using System.Drawing;
-    using System.Net;
     using System.Runtime.CompilerServices;
     using System.Windows.Forms;
 
@@ -231,7 +230,7 @@ namespace PortMappings
             // The backing list is created here, not in the constructor, so it exists before the
             // registry can raise its first change event.
             this.internalListViewItems = new List<ListViewItem>();
-            this.pmpServerIpLabel.Text = ((IPAddress) MappingRegistry.GetInstance().GetServerAddress()).ToString();
+            this.pmpServerIpLabel.Text = MappingRegistry.GetInstance().GetServerAddress().ToString();
             MappingRegistry.GetInstance().MappingsChanged += new MappingRegistry.MappingsChangedHandler(this.OnPortMappingsRefresh);
             this.RefreshMappings();
         }
@@ -293,7 +292,7 @@ namespace PortMappings
                 }
                 ListViewItem item = new ListViewItem(str);
                 item.SubItems.Add(mapping.GetExternalPort().ToString());
-                item.SubItems.Add(((IPAddress) mapping.GetAddress()).ToString());
+                item.SubItems.Add(mapping.GetAddress().ToString());
                 item.SubItems.Add(mapping.GetInternalPort().ToString());
                 item.SubItems.Add(mapping.GetIdentity());
                 item.Tag = mapping;
