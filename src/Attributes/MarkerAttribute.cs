@@ -24,9 +24,9 @@ namespace Attributes
         }
 
         [System.Runtime.CompilerServices.SpecialName]
-        public void SetEnabled(bool @as)
+        public void SetEnabled(bool value)
         {
-            enabled = @as;
+            enabled = value;
         }
 
         [System.Runtime.CompilerServices.SpecialName]
@@ -36,9 +36,9 @@ namespace Attributes
         }
 
         [System.Runtime.CompilerServices.SpecialName]
-        public void SetVisible(bool @as)
+        public void SetVisible(bool value)
         {
-            visible = @as;
+            visible = value;
         }
 
         [System.Runtime.CompilerServices.SpecialName]
@@ -48,9 +48,9 @@ namespace Attributes
         }
 
         [System.Runtime.CompilerServices.SpecialName]
-        public void SetActive(bool @as)
+        public void SetActive(bool value)
         {
-            active = @as;
+            active = value;
         }
 
         /// <summary>
